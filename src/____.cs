@@ -102,12 +102,12 @@ namespace ScreenRecorder
             try
             {
                 var p = new Process();
-                p.StartInfo = new ProcessStartInfo(ffmpegPath, "-hide_banner -encoders")
+                p.StartInfo = new ProcessStartInfo(ffmpegPath, "-hide_banner -f lavfi -i nullsrc -frames:v 1 -c:v h264_nvenc -f null -")
                     { UseShellExecute = false, RedirectStandardError = true, CreateNoWindow = true };
                 p.Start();
                 string o = p.StandardError.ReadToEnd();
                 p.WaitForExit();
-                return o.Contains("h264_nvenc");
+                return p.ExitCode == 0;
             }
             catch { return false; }
         }
@@ -193,9 +193,9 @@ namespace ScreenRecorder
             if (recording) return;
             if (!File.Exists(ffmpegPath) || !File.Exists(ffplayPath))
             { MessageBox.Show("未找到同目录下的 ffmpeg.exe / ffplay.exe。\n请把它们放在本程序旁边，或重新安装。", "缺少组件", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
-            if (comboVideo.SelectedItem == null) { MessageBox.Show("请先选择摄像头。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
-            string videoDev = comboVideo.SelectedItem.ToString();
-            string audioDev = comboAudio.SelectedItem != null ? comboAudio.SelectedItem.ToString() : "";
+            if (comboVideo.Text == "") { MessageBox.Show("请先选择摄像头。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            string videoDev = comboVideo.Text;
+            string audioDev = comboAudio.Text;
 
             var bounds = Screen.PrimaryScreen.Bounds;
             int sw_ = bounds.Width, sh_ = bounds.Height;
