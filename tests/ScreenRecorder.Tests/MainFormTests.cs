@@ -15,14 +15,16 @@ namespace ScreenRecorder.Tests
     public class MainFormTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "screenrecorder-test-" + Guid.NewGuid().ToString("N"));
-        readonly string saved;
+        readonly string outDir, saved;
 
+        // The saved folder is a folder of the test's own, for the recordings.
         public MainFormTests()
         {
+            outDir = Path.Combine(dir, "out");
             saved = Path.Combine(dir, "录屏讲解", "savedir.txt");
             Directory.CreateDirectory(Path.Combine(dir, "录屏讲解"));
-            Directory.CreateDirectory(Path.Combine(dir, "out"));
-            File.WriteAllText(saved, Path.Combine(dir, "out"));
+            Directory.CreateDirectory(outDir);
+            File.WriteAllText(saved, outDir);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
         }
 
@@ -78,7 +80,7 @@ namespace ScreenRecorder.Tests
             Click(f, 8);
             Assert.True(start.Enabled && !stop.Enabled);
             NothingRunning();
-            string file = Directory.GetFiles(Path.Combine(dir, "out")).Single();
+            string file = Directory.GetFiles(outDir).Single();
             Assert.Matches(@"录制-\d{8}-\d{6}\.mp4$", file);
             Assert.EndsWith("保存: " + file, recording);
             Assert.StartsWith("已保存: " + file, Status(f));
@@ -145,14 +147,13 @@ namespace ScreenRecorder.Tests
         [Fact]
         public void SaveFolderIsReadAtStartAndChosenInTheDialog()
         {
-            string chosen = Path.Combine(dir, "out");
             using (var f = Start())
             {
-                Assert.Equal(chosen, f.Controls[6].Text);
+                Assert.Equal(outDir, f.Controls[6].Text);
                 File.Delete(saved);
                 Assert.NotNull(Click(f, 5));
-                Assert.Equal(chosen, f.Controls[6].Text);
-                Assert.Equal(chosen, File.ReadAllText(saved));
+                Assert.Equal(outDir, f.Controls[6].Text);
+                Assert.Equal(outDir, File.ReadAllText(saved));
             }
             File.WriteAllText(saved, Path.Combine(dir, "missing"));
             using (var f = Start())
@@ -185,7 +186,7 @@ namespace ScreenRecorder.Tests
                 foreach (string p in programs) File.Move(Path.Combine(bin, p + ".aside"), Path.Combine(bin, p));
             }
             NothingRunning();
-            Assert.Empty(Directory.GetFiles(Path.Combine(dir, "out")));
+            Assert.Empty(Directory.GetFiles(outDir));
         }
     }
 }
