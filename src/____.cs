@@ -105,7 +105,7 @@ namespace ScreenRecorder
                 p.StartInfo = new ProcessStartInfo(ffmpegPath, "-hide_banner -f lavfi -i nullsrc -frames:v 1 -c:v h264_nvenc -f null -")
                     { UseShellExecute = false, RedirectStandardError = true, CreateNoWindow = true };
                 p.Start();
-                string o = p.StandardError.ReadToEnd();
+                p.StandardError.ReadToEnd();
                 p.WaitForExit();
                 return p.ExitCode == 0;
             }
