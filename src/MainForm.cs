@@ -198,7 +198,6 @@ namespace ScreenRecorder
             string audioDev = comboAudio.Text;
 
             var bounds = Screen.PrimaryScreen.Bounds;
-            int sw_ = bounds.Width, sh_ = bounds.Height;
 
             try
             {
@@ -207,7 +206,7 @@ namespace ScreenRecorder
                 string outFile = Path.Combine(saveDir, "录制-" + ts + ".mp4");
 
                 // 人像小窗: 可拖动(有窗口标题栏)、置顶、初始位置右侧
-                string pipArgs = "-hide_banner -loglevel error -f dshow -i video=\"" + EscapeArg(videoDev) + "\" -vf scale=480:-1 -alwaysontop -left " + (sw_ - 500) + " -top 20 -window_title \"人像(可拖动)\"";
+                string pipArgs = "-hide_banner -loglevel error -f dshow -i video=\"" + EscapeArg(videoDev) + "\" -vf scale=480:-1 -alwaysontop -left " + (bounds.Width - 500) + " -top 20 -window_title \"人像(可拖动)\"";
                 ffplayProc = new Process();
                 ffplayProc.StartInfo = new ProcessStartInfo(ffplayPath, pipArgs) { UseShellExecute = false, CreateNoWindow = true };
                 ffplayProc.Start();
@@ -215,7 +214,7 @@ namespace ScreenRecorder
                 string enc = hasNvenc ? "-c:v h264_nvenc -preset p1 -rc vbr -cq 23" : "-c:v libx264 -preset veryfast -crf 23";
                 string audio = (chkMic.Checked && audioDev != "") ? ("-f dshow -i audio=\"" + EscapeArg(audioDev) + "\" -c:a aac -b:a 192k") : "";
 
-                string recArgs = "-hide_banner -f gdigrab -framerate 30 -offset_x " + bounds.X + " -offset_y " + bounds.Y + " -video_size " + sw_ + "x" + sh_ +
+                string recArgs = "-hide_banner -f gdigrab -framerate 30 -offset_x " + bounds.X + " -offset_y " + bounds.Y + " -video_size " + bounds.Width + "x" + bounds.Height +
                                  " -i desktop " + audio + " " + enc + " \"" + outFile + "\"";
 
                 ffmpegProc = new Process();
